@@ -47,6 +47,14 @@ namespace Runevault
             "rv_seal_" + Tiers[tier].Material.ToLowerInvariant();
     }
 
+    /// <summary>The kind of a vault part, as VaultPart.kind stores it.</summary>
+    internal enum Part
+    {
+        Heart,
+        Module,
+        Collar
+    }
+
     internal sealed class Node
     {
         public long User;
@@ -163,6 +171,40 @@ namespace Runevault
                     best = n;
             }
             return best;
+        }
+    }
+
+    /// <summary>
+    /// The server's row count for a heart, from the world's ZDOs rather than from loaded objects,
+    /// so a module whose object is unloaded still counts while its ZDO exists.
+    /// </summary>
+    internal static class WorldVaults
+    {
+        public static int Rows(ZDO heart)
+        {
+            var nodes = new List<Node>();
+            Collect(Content.HeartId, Part.Heart, 0, nodes);
+            for (int i = 0; i < Rules.Tiers.Length; i++) Collect(Rules.ModuleId(i), Part.Module, i, nodes);
+            Network.Resolve(nodes);
+            foreach (Node n in nodes)
+                if (n.Part == Part.Heart && n.User == heart.m_uid.UserID && n.Id == heart.m_uid.ID) return n.Rows;
+            return Rules.BaseRows;
+        }
+
+        private static void Collect(string prefab, Part part, int tier, List<Node> nodes)
+        {
+            // The iterative search is run to its end, since the answer is needed now.
+            var zdos = new List<ZDO>();
+            int index = 0;
+            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefab, zdos, ref index)) { }
+            foreach (ZDO zdo in zdos)
+            {
+                var p = zdo.GetPosition();
+                nodes.Add(new Node
+                {
+                    User = zdo.m_uid.UserID, Id = zdo.m_uid.ID, X = p.x, Y = p.y, Z = p.z, Part = part, Tier = tier
+                });
+            }
         }
     }
 }

@@ -920,4 +920,56 @@ namespace Runevault
             }
         }
     }
+
+    /// <summary>
+    /// The heart panel runs before the game updates its container grid, and the game's drawing of
+    /// a grid that the results list covers is skipped. The grid still takes its inventory.
+    /// </summary>
+    [HarmonyPatch(typeof(InventoryGrid), nameof(InventoryGrid.UpdateInventory))]
+    internal static class BeforeContainerGrid
+    {
+        private static void Prefix(InventoryGrid __instance, Inventory inventory) => VaultSearch.BeforeGrid(__instance, inventory);
+    }
+
+    [HarmonyPatch(typeof(InventoryGrid), "UpdateGui")]
+    internal static class HiddenGridDrawing
+    {
+        private static bool Prefix(InventoryGrid __instance) => !VaultSearch.Hides(__instance);
+    }
+
+    /// <summary>
+    /// While a field of the heart panel is edited, and on the frame it lets go, the game's own
+    /// inventory keys read nothing during the panel's update. After each update the heart panel
+    /// follows the container that is shown.
+    /// </summary>
+    [HarmonyPatch(typeof(InventoryGui), "Update")]
+    internal static class PanelUpdate
+    {
+        internal static bool Typing;
+
+        private static void Prefix() => Typing = VaultSearch.Editing;
+
+        private static void Postfix(InventoryGui __instance, Container ___m_currentContainer)
+        {
+            Typing = false;
+            VaultSearch.Sync(__instance, ___m_currentContainer);
+        }
+    }
+
+    [HarmonyPatch]
+    internal static class TypingKeys
+    {
+        private static IEnumerable<MethodBase> TargetMethods()
+        {
+            yield return AccessTools.Method(typeof(ZInput), nameof(ZInput.GetKeyDown));
+            yield return AccessTools.Method(typeof(ZInput), nameof(ZInput.GetButtonDown));
+        }
+
+        private static bool Prefix(ref bool __result)
+        {
+            if (!PanelUpdate.Typing) return true;
+            __result = false;
+            return false;
+        }
+    }
 }

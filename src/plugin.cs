@@ -81,6 +81,14 @@ public sealed class ModuleLabel:MonoBehaviour,Hoverable{public string GetHoverNa
 [HarmonyPatch(typeof(Container),"Awake")][HarmonyPriority(Priority.Last)]
 static class RestoreSize{static void Prefix(Container __instance){if(!__instance.GetComponent<VaultPart>())return;var view=__instance.GetComponent<ZNetView>();if(view&&view.IsValid())__instance.m_height=Mathf.Clamp(view.GetZDO().GetInt(VaultPart.SavedRows,2),2,64);}}
 
+/// <summary>
+/// Registered on each routed RPC the game creates. The server answers a capacity check with the rows
+/// of the heart's ZDO, and the client hands the answer to the loaded part with that ZDO.
+/// </summary>
+[HarmonyPatch(typeof(ZRoutedRpc),MethodType.Constructor,new Type[]{typeof(bool)})]
+static class CapacityCheck{static void Postfix(ZRoutedRpc __instance){__instance.Register<ZDOID,int>("Runevault_CheckCapacity",(sender,id,ticket)=>{var zdo=ZDOMan.instance.GetZDO(id);if(zdo!=null)__instance.InvokeRoutedRPC(sender,"Runevault_CapacityRows",id,ticket,WorldVaults.Rows(zdo));});
+ __instance.Register<ZDOID,int,int>("Runevault_CapacityRows",(sender,id,ticket,rows)=>{foreach(var part in VaultPart.LoadedParts){var view=part.GetComponent<ZNetView>();if(view&&view.IsValid()&&view.GetZDO().m_uid==id)part.AcceptRows(ticket,rows);}});}}
+
 [HarmonyPatch(typeof(Container),"GetHoverText")]
 static class ChestLabel{
  /// <summary>
