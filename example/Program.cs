@@ -1,5 +1,5 @@
-// The start: builds the stand-in's vanilla world, loads the companions named and Runevault through
-// the stand-in loader, wakes ObjectDB and ZNetScene, spawns the player beside a workbench, then
+// The start: loads the companions named and Runevault through the stand-in loader, builds the
+// stand-in's vanilla world, wakes ObjectDB and ZNetScene, spawns the player beside a workbench, then
 // reads one command a line from standard input and prints what the game shows.
 using System;
 using System.Collections.Generic;
@@ -36,8 +36,8 @@ internal static class Program
             else { Console.WriteLine("Unknown companion " + args[i] + " (pathofvalheiman, epicloot)"); return 2; }
         }
         bool client = args.Contains("--client");
-        var (db, scene) = StandIn.NewWorld(!client);
         Chainloader.Load(plugins.Append(typeof(Runevault.Plugin)).ToArray());
+        var (db, scene) = StandIn.NewWorld(!client);
         db.gameObject.SetActive(true);
         scene.gameObject.SetActive(true);
         Track(Object.Instantiate(StandIn.Prefab("piece_workbench"), new Vector3(0, 0, -3), Quaternion.identity));
@@ -185,14 +185,19 @@ internal static class Program
             }
             case "put":
             {
+                // Without a slot the amount goes in as full stacks, each as the game adds it.
                 Inventory inventory = Box(a, 1).GetInventory();
                 GameObject prefab = ItemPrefab(Arg(a, 2, "item"));
-                ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-                item.m_dropPrefab = prefab;
-                int amount = item.m_stack = a.Length > 3 && a[3] != "at" ? Int(a, 3, "amount") : 1;
-                int at = Array.IndexOf(a, "at");
-                bool done = at > 0 ? inventory.AddItem(item, new Vector2i(Int(a, at + 1, "x"), Int(a, at + 2, "y"))) : inventory.CanAddItem(item) && inventory.AddItem(item);
-                Console.WriteLine("  " + (done ? "put " : "refused ") + amount + " " + prefab.name + "; " + inventory.GetEmptySlots() + " free slots, " + inventory.NrOfItems() + " stacks");
+                int amount = a.Length > 3 && a[3] != "at" ? Int(a, 3, "amount") : 1, at = Array.IndexOf(a, "at"), put = 0;
+                for (bool done = true; done && put < amount;)
+                {
+                    ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+                    item.m_dropPrefab = prefab;
+                    int stack = item.m_stack = at > 0 ? amount : Math.Min(amount - put, item.m_shared.m_maxStackSize);
+                    done = at > 0 ? inventory.AddItem(item, new Vector2i(Int(a, at + 1, "x"), Int(a, at + 2, "y"))) : inventory.CanAddItem(item) && inventory.AddItem(item);
+                    if (done) put += stack;
+                }
+                Console.WriteLine((put == 0 ? "  refused " : "  put " + put + " of ") + amount + " " + prefab.name + "; " + inventory.GetEmptySlots() + " free slots, " + inventory.NrOfItems() + " stacks");
                 break;
             }
             case "open":

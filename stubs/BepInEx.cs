@@ -63,13 +63,16 @@ namespace BepInEx.Bootstrap
         public static GameObject ManagerObject { get; private set; }
 
         /// <summary>
-        /// Stand-in entry: loads the given plug-in types into one manager object, each after the
-        /// plug-ins among them that it depends on, and returns their instances.
+        /// Stand-in entry, as at the game's start: loads the given plug-in types into one manager
+        /// object that outlives scene loads, each after the plug-ins among them that it depends on,
+        /// and returns their instances. Plug-ins loaded before are destroyed first.
         /// </summary>
         public static List<BaseUnityPlugin> Load(params Type[] plugins)
         {
             PluginInfos.Clear();
+            if (ManagerObject) UnityEngine.Object.DestroyImmediate(ManagerObject);
             ManagerObject = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
             var byGuid = plugins.ToDictionary(t => t.GetCustomAttribute<BepInPlugin>().GUID);
             var loaded = new List<BaseUnityPlugin>();
             var done = new HashSet<string>();

@@ -1,5 +1,5 @@
-// The one way the tests start the stand-in game: a new world, the companions given and the
-// plug-in loaded through the stand-in loader, ObjectDB and ZNetScene woken, and the local player
+// The one way the tests start the stand-in game: the companions given and the plug-in loaded
+// through the stand-in loader, then a new world, ObjectDB and ZNetScene woken, and the local player
 // beside a workbench. Everything after that goes through frames, as the game runs.
 using System;
 using System.IO;
@@ -19,8 +19,8 @@ internal static class Game
     {
         Log = new StringWriter();
         Console.SetOut(Log);
-        var (db, scene) = StandIn.NewWorld(server);
         Chainloader.Load(companions.Append(typeof(Runevault.Plugin)).ToArray());
+        var (db, scene) = StandIn.NewWorld(server);
         foreach (GameObject go in objectDBFirst ? new[] { db.gameObject, scene.gameObject } : new[] { scene.gameObject, db.gameObject })
             go.SetActive(true);
         Object.Instantiate(StandIn.Prefab("piece_workbench"), new Vector3(0, 0, -3), Quaternion.identity);
