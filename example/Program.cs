@@ -22,7 +22,7 @@ internal static class Program
     // A name with spaces, such as a field or button, is written in double quotes.
     private const string Help =
         "give ITEM [N] [magic NAME | unidentified] | craft ITEM | equip ITEM | menu | key NAME | ghost PIECE X Y Z | ghost off | place\n" +
-        "dismantle #N | unload #N | respawn #N | hover #N | put #N ITEM [N] [at X Y] | open #N | close | panel | click NAME [K]\n" +
+        "dismantle #N | unload #N | respawn #N | hover #N | put #N ITEM [N] [at X Y] [magic NAME | unidentified] | open #N | close | panel | click NAME [K]\n" +
         "type FIELD TEXT | press KEY | scroll N | drag X Y X2 Y2 [AMOUNT] | wait SECONDS | move X Y Z | rings | inventory #N|player | drops | chests";
 
     private static int Main(string[] args)
@@ -98,14 +98,11 @@ internal static class Program
             case "give":
             {
                 GameObject prefab = ItemPrefab(Arg(a, 1, "item"));
-                int left = a.Length > 2 ? Int(a, 2, "amount") : 1;
+                int left = a.Length > 2 && char.IsDigit(a[2][0]) ? Int(a, 2, "amount") : 1;
                 while (left > 0)
                 {
-                    ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-                    item.m_dropPrefab = prefab;
-                    item.m_stack = Math.Min(left, item.m_shared.m_maxStackSize);
-                    left -= item.m_stack;
-                    if (a.Length > 3) EpicLoot.ItemDataExtensions.SaveMagicItem(item, a[3] == "unidentified" ? new EpicLoot.MagicItem { IsUnidentified = true } : new EpicLoot.MagicItem { DisplayName = string.Join(" ", a.Skip(4)) });
+                    ItemDrop.ItemData item = Stack(prefab, left, a);
+                    left -= item.m_stack = Math.Min(left, item.m_shared.m_maxStackSize);
                     if (!mine.AddItem(item)) { Console.WriteLine("  inventory full"); break; }
                 }
                 Console.WriteLine("  player has " + mine.CountItems(prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name) + " " + prefab.name);
@@ -188,11 +185,10 @@ internal static class Program
                 // Without a slot the amount goes in as full stacks, each as the game adds it.
                 Inventory inventory = Box(a, 1).GetInventory();
                 GameObject prefab = ItemPrefab(Arg(a, 2, "item"));
-                int amount = a.Length > 3 && a[3] != "at" ? Int(a, 3, "amount") : 1, at = Array.IndexOf(a, "at"), put = 0;
+                int amount = a.Length > 3 && char.IsDigit(a[3][0]) ? Int(a, 3, "amount") : 1, at = Array.IndexOf(a, "at"), put = 0;
                 for (bool done = true; done && put < amount;)
                 {
-                    ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-                    item.m_dropPrefab = prefab;
+                    ItemDrop.ItemData item = Stack(prefab, amount, a);
                     int stack = item.m_stack = at > 0 ? amount : Math.Min(amount - put, item.m_shared.m_maxStackSize);
                     done = at > 0 ? inventory.AddItem(item, new Vector2i(Int(a, at + 1, "x"), Int(a, at + 2, "y"))) : inventory.CanAddItem(item) && inventory.AddItem(item);
                     if (done) put += stack;
@@ -289,6 +285,17 @@ internal static class Program
             default:
                 throw new ArgumentException("Unknown command " + a[0] + ". Commands:\n" + Help);
         }
+    }
+
+    // A new stack of an item; "magic NAME" or "unidentified" in the command makes it an EpicLoot magic item.
+    private static ItemDrop.ItemData Stack(GameObject prefab, int amount, string[] a)
+    {
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        int magic = Array.IndexOf(a, "magic");
+        if (magic > 0) EpicLoot.ItemDataExtensions.SaveMagicItem(item, new EpicLoot.MagicItem { DisplayName = string.Join(" ", a.Skip(magic + 1)) });
+        if (a.Contains("unidentified")) EpicLoot.ItemDataExtensions.SaveMagicItem(item, new EpicLoot.MagicItem { IsUnidentified = true });
+        return item;
     }
 
     private static void Contents(Inventory inventory)

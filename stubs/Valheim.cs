@@ -653,6 +653,9 @@ public class Player : Humanoid
         try { m_placementGhost = Instantiate(piece.gameObject, position, Quaternion.identity); }
         finally { ZNetView.m_forceDisableInit = false; }
         m_placementGhost.name = piece.gameObject.name;
+        // As in the game, the ghost's behaviours other than its Piece are switched off once awake.
+        foreach (MonoBehaviour behaviour in m_placementGhost.GetComponentsInChildren<MonoBehaviour>(true))
+            if (!(behaviour is Piece)) behaviour.enabled = false;
     }
 
     public bool HaveRequirements(Piece piece, RequirementMode mode)
