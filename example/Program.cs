@@ -22,7 +22,7 @@ internal static class Program
     // A name with spaces, such as a field or button, is written in double quotes.
     private const string Help =
         "give ITEM [N] [magic NAME | unidentified] | craft ITEM | equip ITEM | menu | key NAME | ghost PIECE X Y Z | ghost off | place\n" +
-        "dismantle #N | unload #N | respawn #N | hover #N | put #N ITEM [N] [at X Y] [magic NAME | unidentified] | open #N | close | panel | click NAME [K]\n" +
+        "spawn PREFAB X Y Z | dismantle #N | unload #N | respawn #N | hover #N | put #N ITEM [N] [at X Y] [magic NAME | unidentified] | open #N | close | panel | click NAME [K]\n" +
         "type FIELD TEXT | press KEY | scroll N | drag X Y X2 Y2 [AMOUNT] | wait SECONDS | move X Y Z | rings | inventory #N|player | drops | chests";
 
     private static int Main(string[] args)
@@ -162,6 +162,14 @@ internal static class Program
                 Engine.Frame();
                 Console.WriteLine("  unloaded " + a[1] + "; its ZDO stays");
                 break;
+            case "spawn":
+            {
+                // The game spawns what a loading zone holds, such as a retired seal from an older world.
+                GameObject prefab = ZNetScene.instance.GetPrefab(Arg(a, 1, "prefab")) ?? throw new ArgumentException("No prefab " + a[1]);
+                Console.WriteLine("  spawned #" + Track(Object.Instantiate(prefab, At(a, 2), Quaternion.identity)) + " " + a[1]);
+                Engine.Frame();
+                break;
+            }
             case "respawn":
             {
                 int n = Id(a, 1);
