@@ -23,7 +23,7 @@ internal static class Program
     private const string Help =
         "give ITEM [N] [magic NAME | unidentified] | craft ITEM | equip ITEM | menu | key NAME | ghost PIECE X Y Z | ghost off | place\n" +
         "spawn PREFAB X Y Z | dismantle #N | unload #N | respawn #N | hover #N | put #N ITEM [N] [at X Y] [magic NAME | unidentified] | open #N | close | panel | click NAME [K]\n" +
-        "type FIELD TEXT | press KEY | scroll N | drag X Y X2 Y2 [AMOUNT] | wait SECONDS | move X Y Z | rings | inventory #N|player | drops | chests";
+        "type FIELD TEXT | press KEY | scroll N | drag X Y X2 Y2 [AMOUNT] | wait SECONDS | move X Y Z | rings | inventory #N|player | drops | chests | models PREFAB";
 
     private static int Main(string[] args)
     {
@@ -285,6 +285,19 @@ internal static class Program
                 var drops = Object.FindObjectsOfType<ItemDrop>();
                 foreach (ItemDrop drop in drops) Console.WriteLine("  " + Local(drop.m_itemData.m_shared.m_name) + " x" + drop.m_itemData.m_stack + " at " + drop.transform.position);
                 Console.WriteLine("  " + drops.Length + " stacks on the ground");
+                break;
+            }
+            case "models":
+            {
+                // The meshes a prefab draws and collides with, and its icon.
+                GameObject prefab = ZNetScene.instance.GetPrefab(Arg(a, 1, "prefab")) ?? throw new ArgumentException("No prefab " + a[1]);
+                foreach (MeshFilter filter in prefab.GetComponentsInChildren<MeshFilter>(true))
+                    Console.WriteLine("  mesh " + filter.name + ": " + (filter.sharedMesh ? filter.sharedMesh.name : "none"));
+                foreach (MeshCollider collider in prefab.GetComponentsInChildren<MeshCollider>(true))
+                    Console.WriteLine("  collision " + collider.name + ": " + (collider.sharedMesh ? collider.sharedMesh.name : "none"));
+                Piece piece = prefab.GetComponent<Piece>();
+                Sprite icon = piece ? piece.m_icon : prefab.GetComponent<ItemDrop>().m_itemData.GetIcon();
+                Console.WriteLine("  icon: " + (icon ? icon.name : "none"));
                 break;
             }
             case "chests":
