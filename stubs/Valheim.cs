@@ -502,7 +502,7 @@ public class Inventory
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
         if (stack <= 0) stack = item.m_stack;
-        return FindFreeStackSpace(item.m_shared.m_name, item.m_worldLevel) + GetEmptySlots() * item.m_shared.m_maxStackSize >= stack;
+        return FindFreeStackSpace(item.m_shared.m_name, item.m_worldLevel) + (m_width * m_height - m_inventory.Count) * item.m_shared.m_maxStackSize >= stack;
     }
 
     public Vector2i FindEmptySlot(bool topFirst)
