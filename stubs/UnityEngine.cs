@@ -73,7 +73,6 @@ namespace UnityEngine
             return GameObject.All.Where(g => g && (includeInactive || g.activeInHierarchy))
                 .SelectMany(g => g.components.OfType<T>()).Where(c => c).ToArray();
         }
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
     internal static class Cloning
@@ -301,11 +300,7 @@ namespace UnityEngine
         }
     }
 
-    public class MonoBehaviour : Behaviour
-    {
-        public void InvokeRepeating(string methodName, float time, float repeatRate) { }
-        public void CancelInvoke() { }
-    }
+    public class MonoBehaviour : Behaviour { }
 
     public class ScriptableObject : Object
     {
@@ -321,8 +316,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         internal virtual void CopyPlacement(Transform from)
@@ -483,11 +476,9 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float deltaTime { get; private set; } = 1f / 60f;
-        public static float unscaledDeltaTime => deltaTime;
         public static float timeScale = 1f;
         public static int frameCount { get; private set; }
         public static double realtimeSinceStartupAsDouble { get; private set; }
-        public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
         internal static void Advance(float delta)
         {
             frameCount++; deltaTime = delta; time += delta * timeScale; unscaledTime += delta; realtimeSinceStartupAsDouble += delta;
@@ -502,7 +493,6 @@ namespace UnityEngine
         private static string typed = "";
         public static string inputString { get; private set; } = "";
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKey(KeyCode key) => down.Contains(key);
 
         /// <summary>Stand-in host entry: presses a key during the next frame.</summary>
         public static void Press(KeyCode key) => queued.Add(key);
@@ -526,9 +516,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.Error.WriteLine(message);
         public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
     }
 
@@ -538,7 +525,6 @@ namespace UnityEngine
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
-        public static float Abs(float f) => Math.Abs(f);
         public static float Min(float a, float b) => Math.Min(a, b);
         public static float Max(float a, float b) => Math.Max(a, b);
         public static int Min(int a, int b) => Math.Min(a, b);
@@ -548,7 +534,6 @@ namespace UnityEngine
         public static float Clamp01(float v) => Clamp(v, 0, 1);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
-        public static int RoundToInt(float f) => (int)Math.Round(f);
     }
 
     public static class Random
@@ -664,7 +649,6 @@ namespace UnityEngine
     {
         public Vector3 center, size;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
-        public Vector3 extents => size * .5f;
     }
 
     public sealed class Mesh : Object
@@ -752,11 +736,9 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => Put(name, value);
         public Texture GetTexture(string name) => Get<Texture>(name);
         public void SetFloat(string name, float value) => Put(name, value);
-        public float GetFloat(string name) => Get<float>(name);
         public void SetColor(string name, Color value) => Put(name, value);
         public Color GetColor(string name) => Get<Color>(name);
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
     }
@@ -773,12 +755,11 @@ namespace UnityEngine
 
     public enum SpriteMeshType { FullRect, Tight }
 
-    public sealed class MeshFilter : Component { public Mesh sharedMesh; public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
+    public sealed class MeshFilter : Component { public Mesh sharedMesh; }
 
     public class Renderer : Component
     {
         public Material sharedMaterial;
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
         public bool receiveShadows = true, enabled = true;
     }
@@ -802,8 +783,7 @@ namespace UnityEngine
 
     public sealed class LODGroup : Component
     {
-        public int boundsRecalculations;
-        public void RecalculateBounds() => boundsRecalculations++;
+        public void RecalculateBounds() { }
     }
 
     public sealed class Light : Behaviour

@@ -52,7 +52,6 @@ public struct Vector2i
 
 public struct ZDOID
 {
-    public static readonly ZDOID None = new ZDOID(0, 0);
     public long UserID { get; }
     public uint ID { get; }
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
@@ -163,7 +162,6 @@ public class ZNet : MonoBehaviour
 
 public class ZRoutedRpc
 {
-    public const long Everybody = 0;
     public static ZRoutedRpc instance { get; private set; }
     private readonly Dictionary<int, Delegate> functions = new Dictionary<int, Delegate>();
     private readonly Queue<(long sender, int method, object[] args)> sent = new Queue<(long, int, object[])>();
@@ -230,9 +228,6 @@ public class ZNetScene : MonoBehaviour
         try { return Instantiate(GetPrefab(zdo.GetPrefab()), zdo.GetPosition(), Quaternion.identity); }
         finally { ZNetView.m_initZDO = null; }
     }
-
-    public GameObject FindInstance(ZDO zdo) =>
-        FindObjectsOfType<ZNetView>().FirstOrDefault(v => v.GetZDO() == zdo)?.gameObject;
 
     /// <summary>Destroys an object and its ZDO.</summary>
     public void Destroy(GameObject go)
@@ -892,8 +887,6 @@ public class InventoryGui : MonoBehaviour
         m_container.gameObject.SetActive(false);
     }
 
-    public bool IsVisible() => m_visible;
-    public bool IsContainerOpen() => m_currentContainer;
 
     public void Show(Container container, int activeGroup = 1)
     {
