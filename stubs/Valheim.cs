@@ -888,6 +888,8 @@ public class InventoryGui : MonoBehaviour
     }
 
 
+    public bool IsContainerOpen() => m_currentContainer;
+
     public void Show(Container container, int activeGroup = 1)
     {
         m_visible = true;
