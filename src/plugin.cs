@@ -51,10 +51,10 @@ if(layoutChanged){VaultCapacity.CancelPending();foreach(var part in live)if(part
 // The owner uses the computed rows, and other peers use the saved value. On gaining ownership,
 // container contents are loaded before they are resized.
 foreach(var part in live){if(part.kind==1)part.ShowConnection();if(!part.Box||!part.view||!part.view.IsValid())continue;var inv=part.Box.GetInventory();if(inv==null)continue;var record=part.view.GetZDO();var owner=part.view.IsOwner();if(owner!=part.wasOwner)part.ResetConfirmation();int rows=owner?part.State.Rows:record.GetInt(SavedRows,part.State.Rows);if(owner&&!part.wasOwner)VaultCapacity.LoadOwnerState(part.Box);part.wasOwner=owner;
-// If the owner holds more items than the local row count shows, the height is kept until the
-// server confirms a size, so nothing is moved or dropped on an unconfirmed shrink. A confirmed
-// size only ever raises rows here.
-if(owner&&inv.NrOfItems()>rows*inv.GetWidth()){int confirmedRows=part.ConfirmedCapacity(record);if(confirmedRows<=0)continue;rows=Math.Max(rows,confirmedRows);}part.Box.m_height=rows;VaultCapacity.Resize(part.Box,inv,rows,owner);if(owner&&record.GetInt(SavedRows,-1)!=rows)record.Set(SavedRows,rows);}}
+// If the owner holds more items than the local row count shows, or a stack in a row it would
+// lose, the height is kept until the server confirms a size, so nothing is moved or dropped on an
+// unconfirmed shrink. A confirmed size only ever raises rows here.
+if(owner&&(inv.NrOfItems()>rows*inv.GetWidth()||inv.GetAllItems().Exists(item=>item.m_gridPos.y>=rows))){int confirmedRows=part.ConfirmedCapacity(record);if(confirmedRows<=0)continue;rows=Math.Max(rows,confirmedRows);}part.Box.m_height=rows;VaultCapacity.Resize(part.Box,inv,rows,owner);if(owner&&record.GetInt(SavedRows,-1)!=rows)record.Set(SavedRows,rows);}}
 int ConfirmedCapacity(ZDO record){if(!ZNet.instance)return 0;
 // The server reads rows straight from WorldVaults. A client returns 0 until a reply arrives, sends
 // at most one request every 2 s, and uses a reply only within 4 s of asking. Each reply is used

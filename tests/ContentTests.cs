@@ -143,7 +143,15 @@ public class ContentTests
         ZDO moduleZdo = module.GetComponent<ZNetView>().GetZDO();
         Game.Second();
         Inventory inventory = heart.GetComponent<Container>().GetInventory();
-        for (int i = 0; i < 30; i++)
+        ItemDrop.ItemData sword = Game.Item("SwordIron");
+        inventory.AddItem(sword, new Vector2i(7, 4));
+
+        // A stack in a row that only the module gives stays there while the module's object is unloaded.
+        Object.Destroy(module);
+        Engine.Wait(6f);
+        Assert.Equal((5, new Vector2i(7, 4)), (inventory.GetHeight(), sword.m_gridPos));
+        module = ZNetScene.instance.CreateObject(moduleZdo);
+        for (int i = 0; i < 29; i++)
             inventory.AddItem(Game.Item("SwordIron"));
 
         // The client holds 30 stacks, more than the 2 rows it counts without the module's object.
