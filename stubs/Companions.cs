@@ -38,7 +38,7 @@ namespace PassiveTree
         {
             long id = Player.m_localPlayer ? Player.m_localPlayer.GetPlayerID() : 0;
             foreach (Container chest in Object.FindObjectsOfType<Container>())
-                if (vanillaChests.Contains(Utils.GetPrefabName(chest.gameObject)) && Vector3.Distance(chest.transform.position, point) <= radius &&
+                if (vanillaChests.Contains(Utils.GetPrefabName(chest.gameObject)) && chest.GetInventory() != null && Vector3.Distance(chest.transform.position, point) <= radius &&
                     !into.Contains(chest) && Refused(chest, id) == null)
                     into.Add(chest);
             return into;

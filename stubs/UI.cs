@@ -99,9 +99,13 @@ namespace UnityEngine.UI
     {
         public bool interactable = true;
         public Graphic targetGraphic;
+        private static Selectable selected;
         public virtual bool IsInteractable() => interactable;
+        // Selecting another control ends the edit of the field that was selected, as Unity's deselect does.
         public virtual void Select()
         {
+            if (selected != this && selected is TMPro.TMP_InputField field && field) field.DeactivateInputField();
+            selected = this;
             if (EventSystem.current) EventSystem.current.SetSelectedGameObject(gameObject);
         }
     }
@@ -111,10 +115,11 @@ namespace UnityEngine.UI
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick = new ButtonClickedEvent();
 
-        // A click acts only on an active, interactable button, as Unity's Button.Press does.
+        // A click acts only on an active, interactable button, as Unity's Button.Press does; the press selects it first.
         public virtual void OnPointerClick(PointerEventData eventData)
         {
             if (!IsActive() || !IsInteractable()) return;
+            Select();
             onClick.Invoke();
         }
     }

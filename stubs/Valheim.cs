@@ -409,6 +409,7 @@ public class ObjectDB : MonoBehaviour
         if (recipe.m_craftingStation && !CraftingStation.HaveBuildStationInRange(recipe.m_craftingStation.m_name, player.transform.position))
             return "$msg_missingstation";
         if (!player.HaveResources(recipe.m_resources)) return "$msg_missingrequirement";
+        if (!player.GetInventory().CanAddItem(recipe.m_item.m_itemData, recipe.m_amount)) return "$inventory_full";
         player.ConsumeResources(recipe.m_resources, 1);
         player.GetInventory().AddItem(recipe.m_item.gameObject, recipe.m_amount);
         return null;

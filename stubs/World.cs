@@ -41,7 +41,7 @@ public static class StandIn
         ("piece_chest", "Reinforced chest"), ("piece_chestwood", "Chest"), ("piece_woodpole", "Wood pole"),
         ("piece_workbench", "Workbench"), ("piece_container_empty", "Empty"), ("piece_container_open", "Open"),
         ("piece_noaccess", "You have no access"), ("KEY_Use", "E"), ("msg_missingrequirement", "Missing requirement"),
-        ("msg_missingstation", "Requires a crafting station"), ("msg_privatezone", "This area is protected"),
+        ("msg_missingstation", "Requires a crafting station"), ("inventory_full", "Your inventory is full"), ("msg_privatezone", "This area is protected"),
         ("msg_cantremovenow", "Can't remove this now"), ("msg_cantopen", "You can't open this"), ("msg_unknown", "Unknown recipe")
     };
 
