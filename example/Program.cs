@@ -36,7 +36,7 @@ internal static class Program
             else { Console.WriteLine("Unknown companion " + args[i] + " (pathofvalheiman, epicloot)"); return 2; }
         }
         bool client = args.Contains("--client");
-        Chainloader.Load(plugins.Append(typeof(Runevault.Plugin)).ToArray());
+        Chainloader.Load(plugins.Distinct().Append(typeof(Runevault.Plugin)).ToArray());
         var (db, scene) = StandIn.NewWorld(!client);
         db.gameObject.SetActive(true);
         scene.gameObject.SetActive(true);
@@ -54,7 +54,7 @@ internal static class Program
             // Words are split at spaces; a name with spaces is written in double quotes.
             string[] words = System.Text.RegularExpressions.Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Value).ToArray();
             try { Run(words); }
-            catch (Exception e) when (e is ArgumentException || e is FormatException) { Console.WriteLine("  " + e.Message); }
+            catch (Exception e) when (e is ArgumentException || e is FormatException || e is OverflowException) { Console.WriteLine("  " + e.Message); }
             foreach (string message in MessageHud.instance.m_shown.Skip(shown)) Console.WriteLine("  message " + message);
         }
         return 0;
@@ -98,7 +98,7 @@ internal static class Program
             case "give":
             {
                 GameObject prefab = ItemPrefab(Arg(a, 1, "item"));
-                int left = a.Length > 2 && char.IsDigit(a[2][0]) ? Int(a, 2, "amount") : 1;
+                int left = a.Length > 2 && a[2] != "magic" && a[2] != "unidentified" ? Int(a, 2, "amount") : 1;
                 while (left > 0)
                 {
                     ItemDrop.ItemData item = Stack(prefab, left, a);
@@ -119,7 +119,7 @@ internal static class Program
             case "equip":
             {
                 ItemDrop.ItemData item = mine.GetAllItems().FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name.Equals(Arg(a, 1, "item"), StringComparison.OrdinalIgnoreCase))
-                    ?? throw new ArgumentException("The player has no " + a[1]);
+                    ?? throw new ArgumentException("The player has no " + Arg(a, 1, "item"));
                 player.EquipItem(item);
                 Console.WriteLine("  equipped " + Local(item.m_shared.m_name) + (player.InPlaceMode() ? ", build menu open" : ""));
                 break;
@@ -135,9 +135,10 @@ internal static class Program
                 break;
             case "ghost":
                 if (Arg(a, 1, "piece") == "off") { ghost = null; player.SetupPlacementGhost(null, default); Console.WriteLine("  no ghost"); break; }
-                ghost = (player.InPlaceMode() ? player.GetBuildPieces().m_pieces.FirstOrDefault(p => p.name == a[1]) : null)?.GetComponent<Piece>()
+                Piece chosen = (player.InPlaceMode() ? player.GetBuildPieces().m_pieces.FirstOrDefault(p => p.name == a[1]) : null)?.GetComponent<Piece>()
                     ?? throw new ArgumentException(a[1] + " is not in the build menu");
-                player.SetupPlacementGhost(ghost, At(a, 2));
+                player.SetupPlacementGhost(chosen, At(a, 2));
+                ghost = chosen;
                 Engine.Frame();
                 Console.WriteLine("  ghost of " + ghost.name + " at " + At(a, 2));
                 break;
@@ -153,6 +154,7 @@ internal static class Program
                 break;
             }
             case "dismantle":
+                if (!player.InPlaceMode()) throw new ArgumentException("No build tool equipped");
                 player.SetHover(Loaded(a, 1));
                 Console.WriteLine(player.RemovePiece() ? "  dismantled " + a[1] : "  not dismantled");
                 Engine.Frame();
@@ -193,11 +195,11 @@ internal static class Program
                 // Without a slot the amount goes in as full stacks, each as the game adds it.
                 Inventory inventory = Box(a, 1).GetInventory();
                 GameObject prefab = ItemPrefab(Arg(a, 2, "item"));
-                int amount = a.Length > 3 && char.IsDigit(a[3][0]) ? Int(a, 3, "amount") : 1, at = Array.IndexOf(a, "at"), put = 0;
+                int amount = a.Length > 3 && a[3] != "magic" && a[3] != "unidentified" && a[3] != "at" ? Int(a, 3, "amount") : 1, at = Array.IndexOf(a, "at"), put = 0;
                 for (bool done = true; done && put < amount;)
                 {
                     ItemDrop.ItemData item = Stack(prefab, amount, a);
-                    int stack = item.m_stack = at > 0 ? amount : Math.Min(amount - put, item.m_shared.m_maxStackSize);
+                    int stack = item.m_stack = Math.Min(amount - put, item.m_shared.m_maxStackSize);
                     done = at > 0 ? inventory.AddItem(item, new Vector2i(Int(a, at + 1, "x"), Int(a, at + 2, "y"))) : inventory.CanAddItem(item) && inventory.AddItem(item);
                     if (done) put += stack;
                 }
@@ -205,10 +207,13 @@ internal static class Program
                 break;
             }
             case "open":
-                Console.WriteLine(Box(a, 1).Interact(player, false, false) ? "  opened " + a[1] : "  not opened");
+            {
+                bool opened = Box(a, 1).Interact(player, false, false);
                 Engine.Frame();
+                Console.WriteLine(opened && InventoryGui.instance.IsContainerOpen() ? "  opened " + a[1] : "  not opened");
                 Panel();
                 break;
+            }
             case "close":
                 InventoryGui.instance.Hide();
                 Engine.Frame();
@@ -229,7 +234,7 @@ internal static class Program
             }
             case "type":
             {
-                TMP_InputField field = Shown<TMP_InputField>().FirstOrDefault(f => f.name == Arg(a, 1, "field")) ?? throw new ArgumentException("No field " + a[1] + " shown");
+                TMP_InputField field = Shown<TMP_InputField>().FirstOrDefault(f => f.name == Arg(a, 1, "field")) ?? throw new ArgumentException("No field " + Arg(a, 1, "field") + " shown");
                 field.OnPointerClick(new PointerEventData());
                 UnityEngine.Input.Type(string.Join(" ", a.Skip(2)));
                 Engine.Frame();
@@ -252,10 +257,13 @@ internal static class Program
             case "drag":
             {
                 InventoryGrid grid = InventoryGui.instance.ContainerGrid;
-                Inventory inventory = grid.GetInventory() ?? throw new ArgumentException("No container open");
+                Inventory inventory = InventoryGui.instance.IsContainerOpen() ? grid.GetInventory() : throw new ArgumentException("No container open");
                 ItemDrop.ItemData item = inventory.GetItemAt(Int(a, 1, "x"), Int(a, 2, "y")) ?? throw new ArgumentException("No stack at " + a[1] + ", " + a[2]);
                 var to = new Vector2i(Int(a, 3, "x2"), Int(a, 4, "y2"));
-                InventoryGui.instance.SetupDragItem(item, inventory, a.Length > 5 ? Int(a, 5, "amount") : item.m_stack);
+                if (to.x < 0 || to.y < 0 || to.x >= inventory.GetWidth() || to.y >= inventory.GetHeight()) throw new ArgumentException("No slot " + to);
+                int amount = a.Length > 5 ? Int(a, 5, "amount") : item.m_stack;
+                if (amount < 1) throw new ArgumentException("Amount must be at least 1");
+                InventoryGui.instance.SetupDragItem(item, inventory, amount);
                 grid.m_onSelected(grid, inventory.GetItemAt(to.x, to.y), to, InventoryGrid.Modifier.Select);
                 Engine.Frame();
                 Contents(inventory);
