@@ -581,11 +581,14 @@ public class Inventory
         else if (item.m_stack > 0) fromInventory.Changed();
     }
 
-    /// <summary>Moves an amount of a stack to a slot here, through AddItem at that position.</summary>
+    /// <summary>Moves an amount of a stack to a slot here, through AddItem at that position; onto a stack of the same item, what fits.</summary>
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
         amount = Math.Min(amount, item.m_stack);
-        if (GetItemAt(x, y) == item) return true;
+        ItemDrop.ItemData at = GetItemAt(x, y);
+        if (at == item) return true;
+        if (at != null && at.IsSameType(item)) amount = Math.Min(amount, at.m_shared.m_maxStackSize - at.m_stack);
+        if (amount <= 0) return false;
         ItemDrop.ItemData moved = item.Clone();
         moved.m_stack = amount;
         if (amount == item.m_stack) fromInventory.m_inventory.Remove(item);
