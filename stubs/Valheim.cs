@@ -574,10 +574,10 @@ public class Inventory
         Changed();
     }
 
-    /// <summary>Moves a whole stack here from another inventory when it fits.</summary>
+    /// <summary>Moves a stack here from another inventory, as much of it as fits; the rest stays where it was.</summary>
     public void MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
     {
-        if (CanAddItem(item) && AddItem(item)) fromInventory.RemoveItem(item);
+        if (AddItem(item)) fromInventory.RemoveItem(item);
         else if (item.m_stack > 0) fromInventory.Changed();
     }
 
