@@ -121,6 +121,7 @@ internal static class Program
                 ItemDrop.ItemData item = mine.GetAllItems().FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name.Equals(Arg(a, 1, "item"), StringComparison.OrdinalIgnoreCase))
                     ?? throw new ArgumentException("The player has no " + Arg(a, 1, "item"));
                 player.EquipItem(item);
+                Engine.Frame();
                 Console.WriteLine("  equipped " + Local(item.m_shared.m_name) + (player.InPlaceMode() ? ", build menu open" : ""));
                 break;
             }
@@ -242,7 +243,7 @@ internal static class Program
                 break;
             }
             case "press":
-                UnityEngine.Input.Press(Enum.TryParse(Arg(a, 1, "key"), true, out KeyCode key) ? key : throw new ArgumentException("No key " + a[1]));
+                UnityEngine.Input.Press(Enum.TryParse(Arg(a, 1, "key"), true, out KeyCode key) && !int.TryParse(a[1], out _) ? key : throw new ArgumentException("No key " + a[1]));
                 Engine.Frame();
                 Panel();
                 break;
