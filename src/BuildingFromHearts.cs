@@ -199,10 +199,9 @@ namespace Runevault
                                      station, table, Cost(src["Wood"], 12),
                                      Cost(src["Resin"], 4));
             Container heartBox = heart.GetComponent<Container>();
-            // 8 by 2 matches Rules.Width by Rules.BaseRows, giving 16 slots for a heart with no
-            // modules.
-            heartBox.m_width = 8;
-            heartBox.m_height = 2;
+            // A heart with no modules has Rules.Width by Rules.BaseRows, 16 slots.
+            heartBox.m_width = Rules.Width;
+            heartBox.m_height = Rules.BaseRows;
             heartBox.m_name = heartPiece.m_name;
             VaultArt.ApplyHeart(heart, heartBox, heartPiece);
 

@@ -92,7 +92,7 @@ namespace Runevault
             renameBar.offsetMin = header.offsetMin;
             renameBar.offsetMax = header.offsetMax;
             Background(renameBar, Panel);
-            nameInput = TextField(renameBar, "Heart name input", "Runevault heart", 135, 32);
+            nameInput = TextField(renameBar, "Heart name input", "Runevault heart", 135, HeartNames.Limit);
             // Submit saves unless the edit was cancelled. A cancelled edit ends the rename through
             // onEndEdit without saving.
             nameInput.onSubmit.AddListener(_ => { if (!nameInput.wasCanceled) SaveName(); });
@@ -729,7 +729,6 @@ namespace Runevault
         /// <summary>
         /// Returns true while the last sort on this heart is under one second old. The stamp is
         /// read from the shared ZDO, so the cooldown holds for everyone who opens this heart.
-        /// 10,000,000 ticks is one second, at 100 ns per tick.
         /// </summary>
         private bool CoolingDown()
         {
@@ -738,7 +737,7 @@ namespace Runevault
             long stamp = data.GetLong(SortTimeKey, -1);
             if (stamp < 0) return false;
             long now = ZNet.instance.GetTime().Ticks;
-            if (now >= stamp) return now - stamp < 10000000L;
+            if (now >= stamp) return now - stamp < System.TimeSpan.TicksPerSecond;
             // If the stored stamp is ahead of the local network clock, elapsed time cannot be
             // measured. That exact record and stamp then block sorting for one real second from
             // the moment they are first seen.
@@ -819,7 +818,7 @@ namespace Runevault
         private bool Arrange(Container target, SortOrder order)
         {
             int width = inventory.GetWidth(), height = inventory.GetHeight();
-            if (width != 8 || height <= 0 || height > 64 || height != target.m_height) return false;
+            if (width != Rules.Width || height <= 0 || height > Rules.MaxRows || height != target.m_height) return false;
             List<ItemDrop.ItemData> current = inventory.GetAllItems();
             SortEntry[] entries = new SortEntry[current.Count];
             bool[] used = new bool[width * height];

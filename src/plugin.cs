@@ -33,7 +33,7 @@ internal const string SavedRows="runevault.rows.v1";
 /// The material is swapped only when the linked state flips.
 /// </summary>
 void ShowConnection(){bool connected=State.Heart!=null&&wasPresent;if(lit==connected||!runeSurface)return;runeSurface.sharedMaterial=connected?linkedFinish:unlinkedFinish;lit=connected;}
-void Awake(){view=GetComponent<ZNetView>();Box=GetComponent<Container>();if(kind==1&&ZNetView.m_forceDisableInit){var collider=GetComponentInChildren<MeshCollider>(true);if(collider&&collider.sharedMesh){var join=collider.gameObject.AddComponent<BoxCollider>();join.center=collider.sharedMesh.bounds.center;join.size=collider.sharedMesh.bounds.size;}}}
+void Awake(){view=GetComponent<ZNetView>();Box=GetComponent<Container>();if(kind==(int)Part.Module&&ZNetView.m_forceDisableInit){var collider=GetComponentInChildren<MeshCollider>(true);if(collider&&collider.sharedMesh){var join=collider.gameObject.AddComponent<BoxCollider>();join.center=collider.sharedMesh.bounds.center;join.size=collider.sharedMesh.bounds.size;}}}
 void OnEnable(){live.Add(this);layoutChanged=true;}
 /// <summary>
 /// Clears presence and ownership so a re-enabled part is fully re-evaluated.
@@ -50,7 +50,7 @@ internal static void Refresh(){nodes.Clear();foreach(var part in live){bool pres
 if(layoutChanged){VaultCapacity.CancelPending();foreach(var part in live)if(part.Box)part.ResetConfirmation();Network.Resolve(nodes);layoutChanged=false;}
 // The owner uses the computed rows, and other peers use the saved value. On gaining ownership,
 // container contents are loaded before they are resized.
-foreach(var part in live){if(part.kind==1)part.ShowConnection();if(!part.Box||!part.view||!part.view.IsValid())continue;var inv=part.Box.GetInventory();if(inv==null)continue;var record=part.view.GetZDO();var owner=part.view.IsOwner();if(owner!=part.wasOwner)part.ResetConfirmation();int rows=owner?part.State.Rows:record.GetInt(SavedRows,part.State.Rows);if(owner&&!part.wasOwner)VaultCapacity.LoadOwnerState(part.Box);part.wasOwner=owner;
+foreach(var part in live){if(part.kind==(int)Part.Module)part.ShowConnection();if(!part.Box||!part.view||!part.view.IsValid())continue;var inv=part.Box.GetInventory();if(inv==null)continue;var record=part.view.GetZDO();var owner=part.view.IsOwner();if(owner!=part.wasOwner)part.ResetConfirmation();int rows=owner?part.State.Rows:record.GetInt(SavedRows,part.State.Rows);if(owner&&!part.wasOwner)VaultCapacity.LoadOwnerState(part.Box);part.wasOwner=owner;
 // If the owner holds more items than the local row count shows, or a stack in a row it would
 // lose, the height is kept until the server confirms a size, so nothing is moved or dropped on an
 // unconfirmed shrink. A confirmed size only ever raises rows here.
@@ -65,21 +65,20 @@ if(ZNet.instance.IsServer())return WorldVaults.Rows(record);if(confirmed>0&&Time
 /// replies that were in flight across a layout or ownership change are ignored. Rows outside 2..64
 /// are also ignored.
 /// </summary>
-internal void AcceptRows(int ticket,int rows){if(ticket==request&&view&&view.IsOwner()&&rows>=2&&rows<=64)confirmed=rows;}
+internal void AcceptRows(int ticket,int rows){if(ticket==request&&view&&view.IsOwner()&&rows>=Rules.BaseRows&&rows<=Rules.MaxRows)confirmed=rows;}
 
 /// <summary>
 /// Without an inventory, capacity is estimated as at least 2 rows of 8.
 /// </summary>
-internal string Detail(){var n=State;if(kind==0){var inventory=Box?Box.GetInventory():null;int capacity=inventory!=null?inventory.GetWidth()*inventory.GetHeight():Math.Max(2,n.Rows)*8;
-// 512 is the 64-row cap times 8 columns.
-return n.Count+(n.Count==1?" linked module":" linked modules")+"  ·  Capacity "+capacity+"/"+512+" slots"+(inventory==null?"":"\n"+VaultCapacity.UsageText(VaultCapacity.UsedSlots(inventory),capacity));}
-if(kind==1)return n.Heart==null?"Disconnected  ·  place within 3 m of a heart or linked module":Rules.Tiers[tier].Name+"  ·  +"+(Rules.Tiers[tier].Rows*8)+" slots";return "Retired seal. Dismantle to recover its materials.";}
+internal string Detail(){var n=State;if(kind==(int)Part.Heart){var inventory=Box?Box.GetInventory():null;int capacity=inventory!=null?inventory.GetWidth()*inventory.GetHeight():Math.Max(Rules.BaseRows,n.Rows)*Rules.Width;
+return n.Count+(n.Count==1?" linked module":" linked modules")+"  ·  Capacity "+capacity+"/"+Rules.MaxSlots+" slots"+(inventory==null?"":"\n"+VaultCapacity.UsageText(VaultCapacity.UsedSlots(inventory),capacity));}
+if(kind==(int)Part.Module)return n.Heart==null?"Disconnected  ·  place within 3 m of a heart or linked module":Rules.Tiers[tier].Name+"  ·  +"+(Rules.Tiers[tier].Rows*Rules.Width)+" slots";return "Retired seal. Dismantle to recover its materials.";}
 }
 
 public sealed class ModuleLabel:MonoBehaviour,Hoverable{public string GetHoverName()=>GetComponent<Piece>().m_name;public string GetHoverText()=>GetHoverName()+"\n"+GetComponent<VaultPart>().Detail();public float GetHoverOffset()=>0;}
 
 [HarmonyPatch(typeof(Container),"Awake")][HarmonyPriority(Priority.Last)]
-static class RestoreSize{static void Prefix(Container __instance){if(!__instance.GetComponent<VaultPart>())return;var view=__instance.GetComponent<ZNetView>();if(view&&view.IsValid())__instance.m_height=Mathf.Clamp(view.GetZDO().GetInt(VaultPart.SavedRows,2),2,64);}}
+static class RestoreSize{static void Prefix(Container __instance){if(!__instance.GetComponent<VaultPart>())return;var view=__instance.GetComponent<ZNetView>();if(view&&view.IsValid())__instance.m_height=Mathf.Clamp(view.GetZDO().GetInt(VaultPart.SavedRows,Rules.BaseRows),Rules.BaseRows,Rules.MaxRows);}}
 
 /// <summary>
 /// Registered on each routed RPC the game creates. The server answers a capacity check with the rows
