@@ -28,7 +28,7 @@ namespace Runevault
             // Returns false and patches nothing when any companion type or member is missing.
             if (conveniences == null || radius == null) return false;
 
-            MethodInfo method = AccessTools.Method(conveniences, "Around", new[]
+            MethodInfo around = AccessTools.Method(conveniences, "Around", new[]
             {
                 typeof(Vector3), typeof(float), typeof(List<Container>)
             });
@@ -36,7 +36,7 @@ namespace Runevault
             {
                 typeof(Container), typeof(long)
             });
-            MethodInfo building = AccessTools.Method(radius, "Building", new[]
+            MethodInfo buildingCheck = AccessTools.Method(radius, "Building", new[]
             {
                 typeof(Player)
             });
@@ -45,16 +45,15 @@ namespace Runevault
                 typeof(bool)
             });
             craftingChests = AccessTools.Field(conveniences, "chests");
-            if (method == null || deny == null || building == null || hand == null ||
+            if (around == null || deny == null || buildingCheck == null || hand == null ||
                 craftingChests == null) return false;
 
-            // The class name is needed because the local building above hides the static field.
             // Delegates are set before the patch is applied so the postfix never runs with them
             // unset.
-            BuildingFromHearts.building = AccessTools.MethodDelegate<Func<Player, bool>>(building);
+            building = AccessTools.MethodDelegate<Func<Player, bool>>(buildingCheck);
             handReach = AccessTools.MethodDelegate<Func<bool, float>>(hand);
             refused = AccessTools.MethodDelegate<Func<Container, long, string>>(deny);
-            harmony.Patch(method, postfix: new HarmonyMethod(
+            harmony.Patch(around, postfix: new HarmonyMethod(
                 typeof(BuildingFromHearts), nameof(IncludeNearbyHearts)));
             return true;
         }
@@ -530,9 +529,9 @@ namespace Runevault
                     if (!shader) return;
                     material = new Material(shader);
                 }
-                var item = new GameObject("Runevault link highlight");
-                item.transform.SetParent(transform, false);
-                ring = item.AddComponent<LineRenderer>();
+                var highlight = new GameObject("Runevault link highlight");
+                highlight.transform.SetParent(transform, false);
+                ring = highlight.AddComponent<LineRenderer>();
                 ring.sharedMaterial = material;
                 ring.useWorldSpace = false;
                 ring.loop = true;
@@ -545,7 +544,7 @@ namespace Runevault
                     ring.SetPosition(i, new Vector3(Mathf.Cos(angle) * radius,
                         0f, Mathf.Sin(angle) * radius));
                 }
-                Light wash = item.AddComponent<Light>();
+                Light wash = highlight.AddComponent<Light>();
                 wash.type = LightType.Point;
                 wash.range = 3f;
                 wash.shadows = LightShadows.None;
