@@ -55,7 +55,7 @@ namespace Runevault
             public TMP_Text Name;
             public TMP_Text Quantity;
             public Button Split;
-            public int QuantityText;
+            public int ShownQuantity;
             public int Quality;
             public int Variant;
             public ItemDrop.ItemData Item;
@@ -184,8 +184,8 @@ namespace Runevault
         internal static void BindEpicLoot(Assembly assembly)
         {
             System.Type extensions = assembly.GetType("EpicLoot.ItemDataExtensions");
-            System.Reflection.MethodInfo name = extensions?.GetMethod("GetDisplayName", new[] { typeof(ItemDrop.ItemData) });
-            System.Reflection.MethodInfo state = extensions?.GetMethod("IsUnidentified", new[] { typeof(ItemDrop.ItemData) });
+            MethodInfo name = extensions?.GetMethod("GetDisplayName", new[] { typeof(ItemDrop.ItemData) });
+            MethodInfo state = extensions?.GetMethod("IsUnidentified", new[] { typeof(ItemDrop.ItemData) });
             // Both delegates are bound together or not at all, so DisplayName can call
             // unidentified whenever magicName is set.
             if (name == null || state == null) return;
@@ -651,9 +651,9 @@ namespace Runevault
                     row.Icon.sprite = item.GetIcon(); row.Quality = item.m_quality; row.Variant = item.m_variant;
                     row.Name.text = DisplayName(item) + (item.m_shared.m_maxQuality > 1 ? "  ·  Q" + item.m_quality : "");
                 }
-                if (row.Item != item || row.QuantityText != item.m_stack)
+                if (row.Item != item || row.ShownQuantity != item.m_stack)
                 {
-                    row.Quantity.text = "×" + item.m_stack; row.QuantityText = item.m_stack;
+                    row.Quantity.text = "×" + item.m_stack; row.ShownQuantity = item.m_stack;
                     row.Split.gameObject.SetActive(item.m_stack > 1);
                 }
                 row.Item = item;
